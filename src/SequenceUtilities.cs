@@ -55,7 +55,7 @@ namespace Ixmetia.Merge.Foundation
             int exampleLength = exampleEnd - exampleOffsetInBuffer;
             // Fast path: with no whitespace options, lines must have equal length and match
             // character for character.
-            if (options == null || options.CompareWhiteSpace == WhiteSpaceOptions.Default)
+            if (options == null || options.CompareWhiteSpace == WhiteSpaceOptions.None)
             {
                 if (lineLength != exampleLength)
                 {
