@@ -130,9 +130,9 @@ namespace Ixmetia.Merge.Foundation
                 result.position = firstNonWS;
             }
 
-            // The end is trimmed only when line endings are compared too, because otherwise end
-            // already excludes the EOL characters.
-            if ((compareWhiteSpace & WhiteSpaceOptions.IgnoreTrailing) != 0 && options.CompareLineEndings)
+            // The end is trimmed whether or not line endings are compared: an end that excludes the
+            // EOL characters still holds the trailing whitespace.
+            if ((compareWhiteSpace & WhiteSpaceOptions.IgnoreTrailing) != 0)
             {
                 result.end = Math.Max(result.position, lastNonWS);
             }
