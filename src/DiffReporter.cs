@@ -120,16 +120,20 @@ namespace Ixmetia.Merge.Foundation
 				Association a = associations[i2];
 				if (a.State == ChangeState.Unchanged)
 				{
-					// An unchanged run longer than the context ends the current hunk after its
-					// first context lines and opens the next hunk context lines before its end.
-					if (Math.Max(a.LeftCount, a.RightCount) > context)
+					// An unchanged run longer than twice the context ends the current hunk after its
+					// first context lines and opens the next hunk context lines before its end, so
+					// no line stands in both hunks.
+					if (Math.Max(a.LeftCount, a.RightCount) > 2 * context)
 					{
 						// Write out the gap lines only a certain number of lines before the end.
 						endChange = i2;
 						endLines[0] = endLines[1] = context;
-						// The hunk is written even when it holds no change, such as after a long
-						// leading unchanged block.
-						DumpWithContext(tw, startChange, startLines, endChange, endLines);
+						// A hunk that holds only context, such as the lone block of identical
+						// texts, is not written.
+						if (somethingChanged)
+						{
+							DumpWithContext(tw, startChange, startLines, endChange, endLines);
+						}
 						// Commit to starting a new gap
 						// but don't write it out till we know whether it is all context.
 						startChange = endChange = i2;

@@ -49,6 +49,22 @@ namespace Ixmetia.Merge.Foundation.Tests
 		}
 
 		[Fact]
+		public void ContextDiffsSplitHunksOnlyAtRunsLongerThanTwiceTheContext()
+		{
+			var options = new ComparisonOptions();
+			var near = TextComparison.CompareText(options, "alpha\nbeta\ngamma\ndelta\n\tindented line\nend\n", "alpha\nBETA\ngamma\ndelta\n\tindented line\nend\nnew tail\n");
+			var far = TextComparison.CompareText(options, Lines(1, 9), "X\n" + Lines(2, 8) + "Y\n");
+			var same = TextComparison.CompareText(options, Lines(1, 7), Lines(1, 7));
+
+			Assert.Equal("@@ -1,6 +1,7 @@\n alpha\n-beta\n+BETA\n gamma\n delta\n \tindented line\n end\n+new tail\n", Body(Report(near, ReportType.DiffUnified), 2));
+			Assert.Equal("***************\n*** 1,6 ****\n  alpha\n! beta\n  gamma\n  delta\n  \tindented line\n  end\n--- 1,7 ----\n  alpha\n! BETA\n  gamma\n  delta\n  \tindented line\n  end\n+ new tail\n",
+				Body(Report(near, ReportType.DiffWithContext), 2));
+			Assert.Equal("@@ -1,4 +1,4 @@\n-l1\n+X\n l2\n l3\n l4\n@@ -6,4 +6,4 @@\n l6\n l7\n l8\n-l9\n+Y\n", Body(Report(far, ReportType.DiffUnified), 2));
+			Assert.Equal("", Body(Report(same, ReportType.DiffUnified), 2));
+			Assert.Equal("", Body(Report(same, ReportType.DiffWithContext), 2));
+		}
+
+		[Fact]
 		public void XmlReportHoldsSummariesClassesAndRows()
 		{
 			var results = TextComparison.CompareText(new ComparisonOptions(), "a\nb\nc\n", "a\nB\nc\nd\n");
