@@ -61,9 +61,9 @@ namespace Ixmetia.Merge.Foundation
                 {
                     return false;
                 }
-                // The loop stops at the start of the EOL characters, so with CompareLineEndings
-                // set, EOL characters are counted in the length check but not compared one by one.
-                while (offsetInBuffer != offsetOfEndOfLineCharactersInBuffer)
+                // The loop runs to lineEnd, so the EOL characters are compared one by one whenever
+                // they count: a lone "\r" and a lone "\n" differ.
+                while (offsetInBuffer != lineEnd)
                 {
                     if (lineBuffer[offsetInBuffer++] != exampleBuffer[exampleOffsetInBuffer++])
                     {

@@ -23,13 +23,18 @@ namespace Ixmetia.Merge.Foundation.Tests
 		}
 
 		[Fact]
-		public void TheSameEditOnBothSidesIsOneChangeAndNoConflict()
+		public void TheSameEditOnBothSidesIsOneChangeUnlessItsLineEndingDiffers()
 		{
 			var results = TextComparison.CompareText(new ComparisonOptions(), "a\nB\nc\n", "a\nb\nc\n", "a\nB\nc\n");
 
 			Assert.Equal("MergeChange 0: 1+1 1+1 0+0", Actions(results));
 			Assert.Equal(0, results.ThreeWayChangeSummary.ConflictCount);
 			Assert.Equal(1, results.ThreeWayChangeSummary.GetLineCount(ChangeState.Changed));
+
+			var otherEnding = TextComparison.CompareText(new ComparisonOptions(), "a\nB\rc\n", "a\nb\nc\n", "a\nB\nc\n");
+
+			Assert.Equal("MarkConflict -1: 1+1 1+1 1+1", Actions(otherEnding));
+			Assert.Equal(1, otherEnding.ThreeWayChangeSummary.ConflictCount);
 		}
 
 		[Fact]
