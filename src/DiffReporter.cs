@@ -186,9 +186,9 @@ namespace Ixmetia.Merge.Foundation
 			if (m_reportType == ReportType.DiffUnified)
 			{
 				// Line numbers are 1-based in the output, so a hunk starting at zero-based line 4
-				// spanning 3 lines reads "-5,3".
+				// spanning 3 lines reads "-5,3"; an empty range is numbered by the line before it.
 				tw.WriteLine(String.Format(CultureInfo.CurrentCulture, "@@ -{0},{1} +{2},{3} @@",
-					 1 + start[0], end[0] - start[0], 1 + start[1], end[1] - start[1]));
+					 Math.Min(1 + start[0], end[0]), end[0] - start[0], Math.Min(1 + start[1], end[1]), end[1] - start[1]));
 				
 				// Cursors start at the hunk's first line on each side and advance through the
 				// associations until both reach the hunk end.
@@ -318,8 +318,8 @@ namespace Ixmetia.Merge.Foundation
 		{
 			if (start + 1 >= end)
 			{
-				// 5
-				return String.Format(CultureInfo.CurrentCulture, "{0}", start + 1);
+				// 5, or the line before an empty range
+				return String.Format(CultureInfo.CurrentCulture, "{0}", end);
 			}
 
 			// 5,6

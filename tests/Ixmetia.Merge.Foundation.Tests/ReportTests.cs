@@ -65,6 +65,21 @@ namespace Ixmetia.Merge.Foundation.Tests
 		}
 
 		[Fact]
+		public void ContextDiffsNumberAnEmptyRangeByTheLineBeforeIt()
+		{
+			var options = new ComparisonOptions { DiffReportContextLines = 0 };
+			var inserted = TextComparison.CompareText(options, "a\nb\nc\nd\ne\nf\n", "a\nb\nc\nNEW\nd\ne\nf\n");
+			var emptied = TextComparison.CompareText(new ComparisonOptions(), "x\ny\n", "");
+			var filled = TextComparison.CompareText(new ComparisonOptions(), "", "x\ny\n");
+
+			Assert.Equal("@@ -3,0 +4,1 @@\n+NEW\n", Body(Report(inserted, ReportType.DiffUnified), 2));
+			Assert.Equal("3a4\n> NEW\n", Report(inserted, ReportType.Diff));
+			Assert.Equal("***************\n*** 1,2 ****\n- x\n- y\n--- 0 ----\n", Body(Report(emptied, ReportType.DiffWithContext), 2));
+			Assert.Equal("@@ -0,0 +1,2 @@\n+x\n+y\n", Body(Report(filled, ReportType.DiffUnified), 2));
+			Assert.Equal("***************\n*** 0 ****\n--- 1,2 ----\n+ x\n+ y\n", Body(Report(filled, ReportType.DiffWithContext), 2));
+		}
+
+		[Fact]
 		public void XmlReportHoldsSummariesClassesAndRows()
 		{
 			var results = TextComparison.CompareText(new ComparisonOptions(), "a\nb\nc\n", "a\nB\nc\nd\n");
