@@ -27,13 +27,14 @@ namespace Ixmetia.Merge.Foundation
 			string thirdPath, System.Text.Encoding thirdEncoding)
 		{
 			// Each path is read with BOM detection enabled, so a byte-order mark overrides the
-			// passed encoding. An empty path gives an empty buffer and the file is never opened.
+			// passed encoding, and the file is closed once read. An empty path gives an empty
+			// buffer and the file is never opened.
 			options.OnProgressChanged(new Foundation.ProgressChangedEventArgs("load_first_file", 0));
-			var sideA = firstPath.Length != 0 ? new System.IO.StreamReader(firstPath, firstEncoding, true).ReadToEnd() : "";
+			var sideA = firstPath.Length != 0 ? System.IO.File.ReadAllText(firstPath, firstEncoding) : "";
 			options.OnProgressChanged(new Foundation.ProgressChangedEventArgs("load_second_file", 0));
-			var sideB = secondPath.Length != 0 ? new System.IO.StreamReader(secondPath, secondEncoding, true).ReadToEnd() : "";
+			var sideB = secondPath.Length != 0 ? System.IO.File.ReadAllText(secondPath, secondEncoding) : "";
 			options.OnProgressChanged(new Foundation.ProgressChangedEventArgs("load_third_file", 0));
-			var sideC = thirdPath.Length != 0 ? new System.IO.StreamReader(thirdPath, thirdEncoding, true).ReadToEnd() : "";
+			var sideC = thirdPath.Length != 0 ? System.IO.File.ReadAllText(thirdPath, thirdEncoding) : "";
 			var res = CompareText(options, sideA, sideB, sideC);
 			// Paths are recorded after the comparison, so results from CompareText carry no paths.
 			res.SetFilePath(0, firstPath);

@@ -54,6 +54,9 @@ namespace Ixmetia.Merge.Foundation.Tests
 
 			Assert.Equal("Unchanged 0+1 0+1, Changed 1+1 1+1", results.FirstBufferPair.Associations.ToString());
 			Assert.Equal(new[] { first, second, "" }, new[] { results.FilePath(0), results.FilePath(1), results.FilePath(2) });
+			// The files are closed once read, so a writer that shares them with no one can open them.
+			new FileStream(first, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
+			new FileStream(second, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
 			var report = Path.Combine(dir, "report.diff");
 			results.Report(report, Encoding.UTF8, ReportType.DiffUnified);
 			var header = File.ReadAllLines(report);
