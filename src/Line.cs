@@ -87,8 +87,9 @@ namespace Ixmetia.Merge.Foundation
 			while (l.position != l.end) {
 				char c = SequenceUtilities.EffectiveChar(buffer[l.position], options);
 
-				value = (value + c * power) % modulus;
-				power = (power * 31) % modulus;
+				// The products are taken in 64 bits, so they do not wrap before the modulo.
+				value = (uint)((value + (ulong)c * power) % modulus);
+				power = (uint)(((ulong)power * 31) % modulus);
 
 				SequenceUtilities.AdvancePosition(ref l, buffer, options);
 			}
