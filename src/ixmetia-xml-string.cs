@@ -705,7 +705,7 @@ namespace Ixmetia.Merge.Foundation
         /// This is the union of the three ignore flags. It does not include
         /// TreatWhitespaceRunsAsSingleSpace.
         /// </summary>
-        IgnoreAll = 0x01 | 0x02 | 0x04,
+        IgnoreAll = IgnoreLeading | IgnoreTrailing | IgnoreEmbedded,
         TreatWhitespaceRunsAsSingleSpace = 0x08
     }
     public static class StringComparison
