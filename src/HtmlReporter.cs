@@ -21,8 +21,8 @@ namespace Ixmetia.Merge.Foundation
 			// The XML report text is built first and then transformed into HTML.
 			var sb = ReportHelper(encoding);
 
-			var apasm = System.Reflection.Assembly.GetExecutingAssembly();
-			var stream = apasm.GetManifestResourceStream(
+			var assembly = System.Reflection.Assembly.GetExecutingAssembly();
+			var stream = assembly.GetManifestResourceStream(
 				"Ixmetia.Merge.Foundation.MgReportLocalizedAllInOne.xslt");
 
 			var transform = new System.Xml.Xsl.XslCompiledTransform();

@@ -204,7 +204,7 @@ namespace Ixmetia.Merge.Foundation
 		/// Reverses a 3-bit side mask, which swaps bits 0 and 2 and keeps bit 1: 1-&gt;4, 3-&gt;6,
 		/// 5-&gt;5. The second pair puts side 2 in slot 0, so its masks need this remapping.
 		/// </summary>
-		static byte[] m_bs = { 0, 4, 2, 6, 1, 5, 3, 7 };
+		static byte[] m_reversedSideMasks = { 0, 4, 2, 6, 1, 5, 3, 7 };
 
 		private static BufferPair[] CalculateLineStates(ComparisonOptions options, string[] buffers, Line[][] lines,
 			byte[] idOccurrences, int[][] ids)
@@ -246,14 +246,14 @@ namespace Ixmetia.Merge.Foundation
 				int numLines = lines[side].Length;
 				for (int i = 0; i < numLines; i++) {
 					int idx = ids[side][i];
-					var idjunk = idOccurrences[idx];
+					var occurrences = idOccurrences[idx];
 					if (secondPair) {
-						idjunk = m_bs[idjunk & 0x7];
+						occurrences = m_reversedSideMasks[occurrences & 0x7];
 					}
 					// A line whose id occurs on this side but not on the other can never match, so
 					// it is marked Changed at once. Only the remaining lines enter the subsequence
 					// passed to MarkLines.
-					if ((idjunk & 1 << side) != 0 && (idjunk & 1 << altside) == 0) {
+					if ((occurrences & 1 << side) != 0 && (occurrences & 1 << altside) == 0) {
 						stateTemplates[side][i] = ChangeState.Changed;
 						++numChanged;
 					} else {

@@ -741,11 +741,10 @@ namespace Ixmetia.Merge.Foundation
 
 									foreach (BlendingRange range in blended) 
 									{
-										// Here len is the range start, not a length; n is the
-										// range width.
-										int len = range.First;
-										int n = range.Second - len;
-										int s = len;
+										// n is the range width.
+										int rangeStart = range.First;
+										int n = range.Second - rangeStart;
+										int s = rangeStart;
 
 										do 
 										{

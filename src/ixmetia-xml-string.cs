@@ -719,14 +719,14 @@ namespace Ixmetia.Merge.Foundation
             // The buffers have one slot for each diagonal from -(second length) to +(first
             // length), plus spare slots. offset shifts diagonal -(second length) to index 1. For
             // example, with lengths 3 and 2 each buffer has 8 entries and offset is 3.
-            int[] ch = new int[firstDataLength + secondDataLength + 3];
-            int[] fc = new int[firstDataLength + secondDataLength + 3];
+            int[] ftbPyramid = new int[firstDataLength + secondDataLength + 3];
+            int[] btfPyramid = new int[firstDataLength + secondDataLength + 3];
             
             int offset = secondDataLength + 1;
             // Progress is counted over the characters of both strings together.
             ProgressState pr = new ProgressState(options, firstDataLength + secondDataLength);
 
-            SequenceUtilities.MarkLines(new TextComparison.InlineSubsequence(first, second, states, ch, fc, offset), 0, firstDataLength, 0, secondDataLength, options.SearchSize, false, pr);
+            SequenceUtilities.MarkLines(new TextComparison.InlineSubsequence(first, second, states, ftbPyramid, btfPyramid, offset), 0, firstDataLength, 0, secondDataLength, options.SearchSize, false, pr);
 
             Association[] associations = SequenceUtilities.BuildAssociationsList(states);
 
