@@ -335,7 +335,7 @@ namespace Ixmetia.Merge.Foundation
 						newSegments.Add(new InlineChange(pendingLength, seg.State));
 					}
 				}
-				oldIndex += (int)seg.Length;
+				oldIndex += seg.Length;
 			}
 			// Anything left after the last mapped character is reported as Unchanged.
 			if (newIndex != indexMap.Length) {
@@ -609,12 +609,12 @@ namespace Ixmetia.Merge.Foundation
 			#region Public Methods
 			public int LeftID(int sequenceIndex)
 			{
-				return (int)m_content0[sequenceIndex];
+				return m_content0[sequenceIndex];
 			}
 
 			public int RightID(int sequenceIndex)
 			{
-				return (int)m_content1[sequenceIndex];
+				return m_content1[sequenceIndex];
 			}
 
 			public bool IDsMatch(int firstSequenceIndex, int secondSequenceIndex)

@@ -270,7 +270,7 @@ namespace Ixmetia.Merge.Foundation
 
 				options.CompareLineEndings  ? 0 : 1,
 				options.ShowLineEndings     ? 0 : 1,
-				options.ShowLineNumbers != false ? 1 : 0,
+				options.ShowLineNumbers ? 1 : 0,
 				1
 			);
 
@@ -460,7 +460,7 @@ namespace Ixmetia.Merge.Foundation
 			};
 
 			char[] chFind = new char[6] {
-				(char)34, (char)38, (char)62, (char)60, (char)13, (char)10
+				'"', '&', '>', '<', '\r', '\n'
 			};
 
 			int nFind = szReplace.Length;
@@ -479,7 +479,7 @@ namespace Ixmetia.Merge.Foundation
 			};
 
 			char[] chFind = new char[8] {
-				(char)34, (char)38, (char)62, (char)60, (char)13, (char)10, (char)32, (char)9
+				'"', '&', '>', '<', '\r', '\n', ' ', '\t'
 			};
 
 			int nFind = szReplace.Length;
