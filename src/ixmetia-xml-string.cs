@@ -110,11 +110,9 @@ namespace Ixmetia.Merge.Foundation
         }
         public void backUp()
         {
-            int zeroIndex = 0;
-
-            if(m_characterIndex == zeroIndex)
+            if(m_characterIndex == 0)
             {
-                if(m_iterator == zeroIndex)
+                if(m_iterator == 0)
                 {
                     throw new ExEndOfInput();
                 }
@@ -131,13 +129,13 @@ namespace Ixmetia.Merge.Foundation
                     int lineLengthIncludingEndOfLineCharacters = line.LengthWithEndOfLineCharacters;
                     int effectiveLineLength = lineLengthIncludingEndOfLineCharacters > lineLength ? lineLength + 1 : lineLength;
 
-                    if(effectiveLineLength != zeroIndex)
+                    if(effectiveLineLength != 0)
                     {
                         m_characterIndex = effectiveLineLength - 1;
                         break;
                     }
                 }
-                while(m_iterator != zeroIndex);
+                while(m_iterator != 0);
             }
             else
             {
@@ -401,12 +399,12 @@ namespace Ixmetia.Merge.Foundation
                         // New attribute.
                         breakNow();
                         indent();
-                        string attributeName = this.attributeName();
+                        attributeName();
                         char ch = characterAfterWhitespace();
 
                         if(ch == '=')
                         {
-                            string attributeValue = this.attributeValue();
+                            attributeValue();
                         }
                         else
                         {
