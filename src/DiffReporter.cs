@@ -70,13 +70,13 @@ namespace Ixmetia.Merge.Foundation
 				// The index picks markers per side: unified gives "---" then "+++", context gives
 				// "***" (2 - 0) then "---" (2 - 2), matching the hunk headers each format uses
 				// later.
-				string insert = new string[] { "---", "+++", "***" }[
+				string marker = new string[] { "---", "+++", "***" }[
 					m_reportType == ReportType.DiffUnified ? i : 2 - 2 * i];
 				// An empty path has no file to stat, so the current UTC time stands in as the
 				// timestamp.
 				string name = m_tc.FilePath(i);
 				tw.WriteLine(String.Format(
-					CultureInfo.CurrentCulture, "{0} {1}\t{2} UTC", insert, name,
+					CultureInfo.CurrentCulture, "{0} {1}\t{2} UTC", marker, name,
 							name.Length == 0 ? DateTime.UtcNow.ToString() : File.GetLastWriteTimeUtc(name).ToString()));
 			}
 
@@ -92,12 +92,12 @@ namespace Ixmetia.Merge.Foundation
 			int[] endLines = new int[2];
 
 			// If the first change is unchanged, skip it and give it appropriate context.
-			int i2 = 0;
+			int assocIndex = 0;
 			// With a single association there is nothing to trim, so a lone unchanged block falls
 			// to the main loop.
 			if (assocsCount > 1)
 			{
-				Association a = associations[i2];
+				Association a = associations[assocIndex];
 				if (a.State == ChangeState.Unchanged)
 				{
 					// A long leading unchanged block keeps only its last context lines; with 10
@@ -109,15 +109,15 @@ namespace Ixmetia.Merge.Foundation
 						startLines[1] = endLines[1] = a.RightCount - context;
 					}
 
-					i2++;
+					assocIndex++;
 				}
 			}
 
 			bool somethingChanged = false;
 
-			for (; i2 < assocsCount; i2++)
+			for (; assocIndex < assocsCount; assocIndex++)
 			{
-				Association a = associations[i2];
+				Association a = associations[assocIndex];
 				if (a.State == ChangeState.Unchanged)
 				{
 					// An unchanged run longer than twice the context ends the current hunk after its
@@ -126,7 +126,7 @@ namespace Ixmetia.Merge.Foundation
 					if (Math.Max(a.LeftCount, a.RightCount) > 2 * context)
 					{
 						// Write out the gap lines only a certain number of lines before the end.
-						endChange = i2;
+						endChange = assocIndex;
 						endLines[0] = endLines[1] = context;
 						// A hunk that holds only context, such as the lone block of identical
 						// texts, is not written.
@@ -136,7 +136,7 @@ namespace Ixmetia.Merge.Foundation
 						}
 						// Commit to starting a new gap
 						// but don't write it out till we know whether it is all context.
-						startChange = endChange = i2;
+						startChange = endChange = assocIndex;
 						startLines[0] = endLines[0] = a.LeftCount - context;
 						startLines[1] = endLines[1] = a.RightCount - context;
 						// The new hunk holds only context so far; it is written only if a change
@@ -146,7 +146,7 @@ namespace Ixmetia.Merge.Foundation
 					else
 					{
 						// Continue building current gap.
-						endChange = i2;
+						endChange = assocIndex;
 						// A short unchanged run is kept whole inside the hunk, capped at the
 						// context size when it is the last association.
 						endLines[0] = Math.Min(a.LeftCount, context);
@@ -156,7 +156,7 @@ namespace Ixmetia.Merge.Foundation
 				else
 				{
 					// Continue building current gap.
-					endChange = i2;
+					endChange = assocIndex;
 					endLines[0] = a.LeftCount;
 					endLines[1] = a.RightCount;
 					somethingChanged = true;

@@ -285,7 +285,7 @@ namespace Ixmetia.Merge.Foundation
 			{
 				// Block length before sliding. The loop repeats only while sliding made the block
 				// longer, which means blocks merged, and it stops once the length no longer grows.
-				int i = position.Item1 - changePosition.Item1;
+				int lengthBeforeSliding = position.Item1 - changePosition.Item1;
 				position = slideUp(position, ref changePosition);
 				if (position.Item2 != m_begin[1 - m_side] && otherState(position.Item2 - 1) != ChangeState.Unchanged)
 				{
@@ -302,7 +302,7 @@ namespace Ixmetia.Merge.Foundation
 				// up afterwards.
 				position = slideDown(position, ref changePosition, ref matchPosition);
 
-				if (i >= position.Item1 - changePosition.Item1)
+				if (lengthBeforeSliding >= position.Item1 - changePosition.Item1)
 					break;
 			}
 		}

@@ -212,13 +212,13 @@ namespace Ixmetia.Merge.Foundation
 			// Side 1 is counted twice because it takes part in both pairs.
 			var ps = new Foundation.ProgressState(options, lines[0].Length + lines[1].Length * 2 + lines[2].Length);
 			var pairs = new[] {
-				CalculateLineStates2(options,
+				CalculatePairLineStates(options,
 					new[] { buffers[0], buffers[1] },
 					new[] { lines[0], lines[1] },
 					idOccurrences,
 					new[] { ids[0], ids[1] },
 					false, ps),
-				CalculateLineStates2(options,
+				CalculatePairLineStates(options,
 					new[] { buffers[2], buffers[1] },
 					new[] { lines[2], lines[1] },
 					idOccurrences,
@@ -231,7 +231,7 @@ namespace Ixmetia.Merge.Foundation
 			return pairs;
 		}
 
-		private static BufferPair CalculateLineStates2(ComparisonOptions options, string[] buffers, Line[][] lines,
+		private static BufferPair CalculatePairLineStates(ComparisonOptions options, string[] buffers, Line[][] lines,
 			byte[] idOccurrences, int[][] ids, bool secondPair, ProgressState progressState)
 		{
 			progressState.Report(secondPair ? "calculate_second_pair_changes" : "calculate_first_pair_changes", true);
